@@ -1,0 +1,63 @@
+using SimplDeploy.Extensions;
+using SimplDeploy.Xml.Linq;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+
+namespace SimplDeploy.Windows
+{
+    public class PublishProfile
+    {
+        public string Configuration { get; set; }
+        public string Platform { get; set; }
+        public string PublishDir { get; set; }
+        public string RuntimeIdentifier { get; set; }
+        public bool? SelfContained { get; set; }
+        public bool? PublishSingleFile { get; set; }
+        public bool? PublishReadyToRun { get; set; }
+
+        public string GetPublishParams()
+        {
+            return string.Join(" ",
+            GetParam("-c",Configuration),
+            GetParam("-p:Platform", Platform),
+            GetParam("-p:PublishDir", PublishDir),
+            GetParam("-r",RuntimeIdentifier),
+            GetParam("--self-contained",SelfContained),
+            GetParam("-p:PublishSingleFile",PublishSingleFile),
+            GetParam("-p:PublishReadyToRun", PublishReadyToRun));
+        }
+
+        private string GetParam(string param, object val)
+        {
+            var valString = (val?.ToString() ?? "");
+            if (!valString.HasValue()) return "";
+            valString = valString.Trim();
+            if (valString.Contains(" "))
+                valString = "\"" + valString + "\"";
+            return param+"="+valString;
+        }
+        public static PublishProfile LoadFromFile(string publishProfileFilePath)
+        {
+            if (!publishProfileFilePath.HasValue()) return null;
+            var publishProfile = XDocument.Load(publishProfileFilePath).Root
+                ?.ElementsByLocalName("PropertyGroup").First();
+            var profile = new PublishProfile
+            {
+                Configuration = publishProfile.GetElementByLocalName("Configuration")?.Value,
+                Platform = publishProfile.GetElementByLocalName("Platform")?.Value,
+                PublishDir = publishProfile.GetElementByLocalName("PublishDir")?.Value,
+                RuntimeIdentifier = publishProfile.GetElementByLocalName("RuntimeIdentifier")?.Value,
+                SelfContained = publishProfile.GetElementByLocalName("SelfContained").Var(out var sc) != null && sc.Value.HasValue() ? bool.Parse(sc.Value) : (bool?)null,
+                PublishSingleFile = publishProfile.GetElementByLocalName("PublishSingleFile").Var(out var pSF) != null && pSF.Value.HasValue() ? bool.Parse(pSF.Value) : (bool?)null,
+                PublishReadyToRun = publishProfile.GetElementByLocalName("PublishReadyToRun").Var(out var pR2R) != null && pR2R.Value.HasValue() ? bool.Parse(pR2R.Value) : (bool?)null
+            };
+            return profile;
+        }
+
+        public string GetOutputDir(ProjectFile projectFile)
+        {
+            return Path.Combine(projectFile.ProjectDirectory, PublishDir);
+        }
+    }
+}

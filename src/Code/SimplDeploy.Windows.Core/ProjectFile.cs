@@ -116,8 +116,8 @@ namespace SimplDeploy.Windows
         {
             errorMessage = "Destination folder [" + destinationFolder +
                            "] conflicts with project, please choose a different folder!";
-            return GetProjectSimplDeployFolder().AppendBackSlashIfNotExists().StartsWith(
-                destinationFolder.AppendBackSlashIfNotExists(),
+            return GetProjectSimplDeployFolder().AppendBackslashIfNotExists().StartsWith(
+                destinationFolder.AppendBackslashIfNotExists(),
                 StringComparison.CurrentCultureIgnoreCase);
         }
     }

@@ -20,7 +20,7 @@ namespace SimplDeploy.Windows
                 throw new ArgumentOutOfRangeException(nameof(projectFile),
                     $"file '{projectFile}' does not exist.");
             ProjectFile = projectFile;
-            _assemblyInfoPath = Path.Combine(ProjectDirectory ?? throw new ArgumentNullException(nameof(ProjectDirectory)), "Properties\\AssemblyInfo.cs");
+            _assemblyInfoPath = Path.Combine(ProjectDirectory ?? throw new ArgumentNullException(nameof(ProjectDirectory)), "Properties", "AssemblyInfo.cs");
         }
 
         public bool ProjectIsFullySupportedFrameworkProject()

@@ -25,6 +25,7 @@ namespace SimplDeploy.Windows
 		public const string DotnetExe = "dotnet.exe";
 		public static readonly string MSBuildExe = new[]
 		{
+			"/usr/bin/xbuild", // Mono's stand-in for MSBuild
 			@"C:\Program Files (x86)\Microsoft Visual Studio\2019\Enterprise\MSBuild\Current\Bin\MSBuild.exe",
 			@"C:\Program Files (x86)\Microsoft Visual Studio\2019\Professional\MSBuild\Current\Bin\MSBuild.exe",
 			@"C:\Program Files (x86)\Microsoft Visual Studio\2019\Community\MSBuild\Current\Bin\MSBuild.exe",
@@ -670,9 +671,9 @@ namespace SimplDeploy.Windows
 
 		private void CopyDirectory(string sourcePath, string destinationPath, CancellationToken cancellationToken, Action<string, string> overrideFileCopy = null)
 		{
-			if (!sourcePath.EndsWith(@"\"))
+			if (!sourcePath.EndsWith($"{Path.DirectorySeparatorChar}"))
 			{
-				sourcePath += @"\";
+				sourcePath += $"{Path.DirectorySeparatorChar}";
 			}
 
 			foreach (var folderPath in Directory.GetDirectories(sourcePath, "*", SearchOption.AllDirectories))

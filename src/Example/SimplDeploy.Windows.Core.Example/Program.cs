@@ -1,0 +1,39 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+
+namespace SimplDeploy.Windows.Example
+{
+    /// <summary>
+    /// Packages a project for one deployment target per root URL
+    /// </summary>
+    internal static class Program
+    {
+        private static int Main(string[] args)
+        {
+            if (args.Length < 3)
+            {
+                Console.Error.WriteLine("usage: SimplDeploy.Windows.Core.Example.exe <project file> <version> <root URL> [<root URL> ...]");
+                return 1;
+            }
+
+            var projectFile = new ProjectFile(Path.GetFullPath(args[0]));
+            var assemblyInfoFactory = new AssemblyInfoFactory(projectFile);
+            var assemblyLines = assemblyInfoFactory.GetAssemblyLines();
+            var config = new SimplDeployPackagerConfig
+            {
+                ProjectFile = projectFile.ProjectFilePath,
+                BuildConfig = "Release",
+                Product = assemblyInfoFactory.GetAssemblyInfo(assemblyLines, "AssemblyProduct"),
+                Publisher = assemblyInfoFactory.GetAssemblyInfo(assemblyLines, "AssemblyCompany"),
+                Version = args[1],
+                DeploymentTargets = args.Skip(2).Select(projectFile.CreateDeploymentTarget).ToList()
+            };
+
+            var succeeded = new SimplDeployPackager(config, Console.Write).Package(out _, true, CancellationToken.None);
+            Console.WriteLine();
+            return succeeded ? 0 : 1;
+        }
+    }
+}

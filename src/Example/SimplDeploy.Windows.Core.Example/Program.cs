@@ -20,16 +20,27 @@ namespace SimplDeploy.Windows.Example
 
             var projectFile = new ProjectFile(Path.GetFullPath(args[0]));
             var assemblyInfoFactory = new AssemblyInfoFactory(projectFile);
-            var assemblyLines = assemblyInfoFactory.GetAssemblyLines();
             var config = new SimplDeployPackagerConfig
             {
                 ProjectFile = projectFile.ProjectFilePath,
                 BuildConfig = "Release",
-                Product = assemblyInfoFactory.GetAssemblyInfo(assemblyLines, "AssemblyProduct"),
-                Publisher = assemblyInfoFactory.GetAssemblyInfo(assemblyLines, "AssemblyCompany"),
                 Version = args[1],
-                DeploymentTargets = args.Skip(2).Select(projectFile.CreateDeploymentTarget).ToList()
+                DeploymentTargets = args.Skip(2).Select(projectFile.CreateDeploymentTarget).ToList(),
+                SdkStyleProject = assemblyInfoFactory.IsSdkStyleProject()
             };
+            if (config.SdkStyleProject)
+            {
+                config.SdkStyleProjectProperties.FolderPublishProfileName = assemblyInfoFactory.GetFilePublishProfileNames().FirstOrDefault();
+                assemblyInfoFactory.LoadSdkProjectInfos(out _, out var company, out var product);
+                config.Product = product;
+                config.Publisher = company;
+            }
+            else
+            {
+                var assemblyLines = assemblyInfoFactory.GetAssemblyLines();
+                config.Product = assemblyInfoFactory.GetAssemblyInfo(assemblyLines, "AssemblyProduct");
+                config.Publisher = assemblyInfoFactory.GetAssemblyInfo(assemblyLines, "AssemblyCompany");
+            }
 
             var succeeded = new SimplDeployPackager(config, Console.Write).Package(out _, true, CancellationToken.None);
             Console.WriteLine();

@@ -22,7 +22,7 @@ namespace SimplDeploy.Windows
 {
 	public class SimplDeployPackager
 	{
-		public const string DotnetExe = "dotnet.exe";
+		public const string DotnetExe = "dotnet";
 		public static readonly string MSBuildExe = new[]
 		{
 			"/usr/bin/xbuild", // Mono's stand-in for MSBuild

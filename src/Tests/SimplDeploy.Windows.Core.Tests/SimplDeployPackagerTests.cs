@@ -106,6 +106,29 @@ namespace SimplDeploy.Windows.Tests
         }
 
         [Fact]
+        public void PublishesAnSdkProjectThroughItsFileSystemPublishProfile()
+        {
+            using (var folder = new TestFolder())
+            {
+                folder.Write("Program.cs", "class Program { static void Main() { System.Console.WriteLine(\"Hello\"); } }");
+                folder.Write(Path.Combine("Properties", "PublishProfiles", "FolderProfile.pubxml"),
+                    "<Project><PropertyGroup><PublishProtocol>FileSystem</PublishProtocol><Configuration>Release</Configuration><PublishDir>bin/publish/</PublishDir></PropertyGroup></Project>");
+                var config = CreateConfig(folder.Write("SdkHello.csproj", "<Project Sdk=\"Microsoft.NET.Sdk\"><PropertyGroup><OutputType>Exe</OutputType><TargetFramework>net48</TargetFramework></PropertyGroup></Project>"), "https://example.com/hello");
+                config.SdkStyleProject = true;
+                config.SdkStyleProjectProperties.FolderPublishProfileName = "FolderProfile";
+
+                var succeeded = new SimplDeployPackager(config, _ => { }).Package(out var exception, false, CancellationToken.None);
+
+                Assert.True(succeeded, exception?.ToString());
+                var manifest = LoadManifest(config.DeploymentTargets[0]);
+                var publishDir = Path.Combine(folder.Path, "bin", "publish");
+                Assert.Equal("SdkHello.exe", manifest.Element("entryPoint").Value);
+                Assert.Equal(Directory.GetFiles(publishDir).Where(f => !f.EndsWith(".pdb")).Select(Sha256).OrderBy(c => c),
+                    manifest.Elements("furniture").Select(f => f.Element("checkSum").Value).OrderBy(c => c));
+            }
+        }
+
+        [Fact]
         public void FailsWithTheErrorOfWhatItChecks()
         {
             using (var folder = new TestFolder())

@@ -232,11 +232,11 @@ namespace SimplDeploy.Windows
 			void PfxLegacySign()
 			{
 				var toolPath = @"C:\Program Files (x86)\Microsoft SDKs\ClickOnce\SignTool\signtool.exe";
+				if (!File.Exists(toolPath) && File.Exists("/usr/local/bin/signtool")) { toolPath = "/usr/local/bin/signtool"; } // the stand-in on Linux
 
 				if (!File.Exists(toolPath)) { throw SignException(new FileNotFoundException("SigningTool not found '" + toolPath + "'", toolPath)); }
 
-				var cert = new X509Certificate2();
-				cert.Import(this._certificatePath, this._certificatePassword, X509KeyStorageFlags.DefaultKeySet);
+				var cert = new X509Certificate2(this._certificatePath, this._certificatePassword, X509KeyStorageFlags.DefaultKeySet);
 				var certSha1 = cert.GetCertHashString();
 
 				var arguments = "sign " +

@@ -135,22 +135,104 @@ namespace SimplDeploy.Windows.Tests
             {
                 var projectFile = WriteFrameworkProject(folder);
 
-                Exception Fail(Action<SimplDeployPackagerConfig> change)
-                {
-                    var config = CreateConfig(projectFile, "https://example.com/hello");
-                    change(config);
-                    var output = new StringBuilder();
-                    Assert.False(new SimplDeployPackager(config, s => output.Append(s)).Package(out var exception, false, CancellationToken.None));
-                    Assert.Contains(exception.Message, output.ToString());
-                    return exception;
-                }
-
-                Assert.Contains("Version is malformed", Fail(c => c.Version = "1.x").Message);
-                Assert.IsType<ProductBuildAbortedException>(Fail(c => c.ProjectFile = Path.Combine(folder.Path, "Missing.csproj")));
-                Assert.Contains("Entry point of product not found", Fail(c => { }).Message);
+                Assert.Contains("Version is malformed", Fail(projectFile, c => c.Version = "1.x").Message);
+                Assert.IsType<ProductBuildAbortedException>(Fail(projectFile, c => c.ProjectFile = Path.Combine(folder.Path, "Missing.csproj")));
+                Assert.Contains("Entry point of product not found", Fail(projectFile, c => { }).Message);
                 folder.Write(Path.Combine("bin", "Release", "HelloApp.exe"), "built before");
-                Assert.Contains("conflicts with project", Fail(c => c.DeploymentTargets[0].DestinationFolder = folder.Path).Message);
+                Assert.Contains("conflicts with project", Fail(projectFile, c => c.DeploymentTargets[0].DestinationFolder = folder.Path).Message);
             }
+        }
+
+        [Fact]
+        public void SignsTheProductTheMayorAndThePackageWithAWindowsCommandComposedOfParameters()
+        {
+            using (var folder = new TestFolder())
+            {
+                var config = CreateConfig(WriteFrameworkProject(folder), "https://example.com/hello");
+                var composed = new ComposeSignCommandParameters();
+                composed.CommandParameters.Add(new CommandParameter { Enabled = true, ParameterName = "/fd", ParameterValue = "sha256" });
+                composed.CommandParameters.Add(new CommandParameter { Enabled = true, ParameterName = "/f", ParameterValue = CreatePfx(folder) });
+                composed.CommandParameters.Add(new CommandParameter { Enabled = true, ParameterName = "/p", ParameterValue = Password });
+                SignWithWindowsCommand(config, "signtool", composed.ToString());
+                var output = new StringBuilder();
+
+                var succeeded = new SimplDeployPackager(config, s => output.Append(s)).Package(out var exception, true, CancellationToken.None);
+
+                Assert.True(succeeded, exception?.ToString());
+                Assert.Contains("Signing 'simplDeploy.Mayor.exe'", output.ToString());
+                Assert.Equal(0, Verify(folder, Path.Combine(folder.Path, "bin", "Release", "HelloApp.exe")));
+                Assert.Equal(0, Verify(folder, Path.Combine(config.DeploymentTargets[0].DestinationFolder, "Hello App.simplDeploy-package.exe")));
+            }
+        }
+
+        [Fact]
+        public void SignsThePackageInLegacyPfxMode()
+        {
+            using (var folder = new TestFolder())
+            {
+                var config = CreateConfig(WriteFrameworkProject(folder), "https://example.com/hello");
+                config.SignPackageEnabled = config.LegacySigningModeEnabled = true;
+                config.CertificatePath = CreatePfx(folder);
+                config.CertificatePassword = Password;
+
+                var succeeded = new SimplDeployPackager(config, _ => { }).Package(out var exception, true, CancellationToken.None);
+
+                Assert.True(succeeded, exception?.ToString());
+                Assert.Equal(0, Verify(folder, Path.Combine(config.DeploymentTargets[0].DestinationFolder, "Hello App.simplDeploy-package.exe")));
+            }
+        }
+
+        [Fact]
+        public void FailsWithTheErrorOfABrokenSignCommand()
+        {
+            using (var folder = new TestFolder())
+            {
+                var projectFile = WriteFrameworkProject(folder);
+                folder.Write(Path.Combine("bin", "Release", "HelloApp.exe"), "built before");
+
+                Assert.Contains("Can not be empty", Fail(projectFile, c => SignWithWindowsCommand(c, " ", "sign \"[FilePathToBeSigned]\"")).InnerException.Message);
+                Assert.Contains("Can not be empty", Fail(projectFile, c => SignWithWindowsCommand(c, "signtool", "")).InnerException.Message);
+                Assert.Contains("Placeholder '[FilePathToBeSigned]' missing", Fail(projectFile, c => SignWithWindowsCommand(c, "signtool", "sign /fd sha256")).InnerException.Message);
+                Assert.Contains("No sign method!", Fail(projectFile, c => c.SignPackageEnabled = true).InnerException.Message);
+                var failed = Fail(projectFile, c => SignWithWindowsCommand(c, "signtool", $"sign /f missing.pfx /p {Password} \"[FilePathToBeSigned]\""));
+                Assert.Contains("/p *** ", failed.Message);
+                Assert.DoesNotContain(Password, failed.Message);
+            }
+        }
+
+        private const string Password = "s3cret";
+
+        private static Exception Fail(string projectFile, Action<SimplDeployPackagerConfig> change)
+        {
+            var config = CreateConfig(projectFile, "https://example.com/hello");
+            change(config);
+            var output = new StringBuilder();
+            Assert.False(new SimplDeployPackager(config, s => output.Append(s)).Package(out var exception, false, CancellationToken.None));
+            Assert.Contains(exception.Message, output.ToString());
+            return exception;
+        }
+
+        private static void SignWithWindowsCommand(SimplDeployPackagerConfig config, string processName, string arguments)
+        {
+            config.SignPackageEnabled = config.WindowsCommandSigningEnabled = true;
+            config.SignWindowsCommandProcessName = processName;
+            config.SignWindowsCommandArguments = arguments;
+            config.CertificatePassword = Password;
+        }
+
+        private static string CreatePfx(TestFolder folder)
+        {
+            var key = Path.Combine(folder.Path, "key.pem");
+            var cert = Path.Combine(folder.Path, "cert.pem");
+            var pfx = Path.Combine(folder.Path, "cert.pfx");
+            ProcessExtension.StartProcessAndWait("openssl", $"req -x509 -newkey rsa:2048 -nodes -keyout \"{key}\" -out \"{cert}\" -days 2 -subj /CN=simplDeployTest", CancellationToken.None);
+            ProcessExtension.StartProcessAndWait("openssl", $"pkcs12 -export -legacy -inkey \"{key}\" -in \"{cert}\" -out \"{pfx}\" -passout pass:{Password}", CancellationToken.None);
+            return pfx;
+        }
+
+        private static int Verify(TestFolder folder, string signedFile)
+        {
+            return ProcessExtension.StartProcessAndWait("osslsigncode", $"verify -in \"{signedFile}\" -CAfile \"{Path.Combine(folder.Path, "cert.pem")}\"", CancellationToken.None);
         }
     }
 }

@@ -15,10 +15,11 @@ namespace SimplDeploy.Windows.Tests
     public class SimplDeployPackagerTests
     {
         private const string Version = "1.2.0.0";
+        private const string Program = "class Program { static void Main() { System.Console.WriteLine(\"Hello\"); } }";
 
-        public static string WriteFrameworkProject(TestFolder folder)
+        private static string WriteFrameworkProject(TestFolder folder)
         {
-            folder.Write("Program.cs", "class Program { static void Main() { System.Console.WriteLine(\"Hello\"); } }");
+            folder.Write("Program.cs", Program);
             folder.Write(Path.Combine("Properties", "AssemblyInfo.cs"), AssemblyInfoFactoryTests.AssemblyInfo);
             return folder.Write("HelloApp.csproj", @"<Project ToolsVersion=""15.0"" DefaultTargets=""Build"" xmlns=""http://schemas.microsoft.com/developer/msbuild/2003"">
   <PropertyGroup><OutputType>Exe</OutputType><AssemblyName>HelloApp</AssemblyName><TargetFrameworkVersion>v4.8</TargetFrameworkVersion></PropertyGroup>
@@ -28,7 +29,7 @@ namespace SimplDeploy.Windows.Tests
 </Project>");
         }
 
-        public static SimplDeployPackagerConfig CreateConfig(string projectFile, params string[] rootUrls)
+        private static SimplDeployPackagerConfig CreateConfig(string projectFile, params string[] rootUrls)
         {
             return new SimplDeployPackagerConfig
             {
@@ -41,12 +42,12 @@ namespace SimplDeploy.Windows.Tests
             };
         }
 
-        public static XElement LoadManifest(DeploymentTarget target)
+        private static XElement LoadManifest(DeploymentTarget target)
         {
             return XDocument.Load(Path.Combine(target.DestinationFolder, Version, "simplDeploy-manifest.xml")).Root;
         }
 
-        public static string Sha256(string filePath)
+        private static string Sha256(string filePath)
         {
             using (var sha256 = SHA256.Create())
                 return BitConverter.ToString(sha256.ComputeHash(File.ReadAllBytes(filePath))).Replace("-", "");
@@ -110,7 +111,7 @@ namespace SimplDeploy.Windows.Tests
         {
             using (var folder = new TestFolder())
             {
-                folder.Write("Program.cs", "class Program { static void Main() { System.Console.WriteLine(\"Hello\"); } }");
+                folder.Write("Program.cs", Program);
                 folder.Write(Path.Combine("Properties", "PublishProfiles", "FolderProfile.pubxml"),
                     "<Project><PropertyGroup><PublishProtocol>FileSystem</PublishProtocol><Configuration>Release</Configuration><PublishDir>bin/publish/</PublishDir></PropertyGroup></Project>");
                 var config = CreateConfig(folder.Write("SdkHello.csproj", "<Project Sdk=\"Microsoft.NET.Sdk\"><PropertyGroup><OutputType>Exe</OutputType><TargetFramework>net48</TargetFramework></PropertyGroup></Project>"), "https://example.com/hello");

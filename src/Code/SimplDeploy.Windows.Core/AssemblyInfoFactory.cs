@@ -86,7 +86,7 @@ namespace SimplDeploy.Windows
                                                       ".defaultApplicationIcon.png"))
                 {
                     if (stream == null) return null;
-                    return Image.FromStream(stream);
+                    using (var image = Image.FromStream(stream)) return new Bitmap(image); // the copy no longer needs the stream
                 }
             }
             catch

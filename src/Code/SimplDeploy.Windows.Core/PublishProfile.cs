@@ -2,6 +2,7 @@ using SimplDeploy.Extensions;
 using SimplDeploy.Xml.Linq;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Xml.Linq;
 
 namespace SimplDeploy.Windows
@@ -34,7 +35,7 @@ namespace SimplDeploy.Windows
             if (!valString.HasValue()) return "";
             valString = valString.Trim();
             if (valString.Contains(" "))
-                valString = "\"" + valString + "\"";
+                valString = "\"" + Regex.Replace(valString, @"\\+$", "$&$&") + "\""; // trailing backslashes doubled, else they escape the closing quote
             return param+"="+valString;
         }
         public static PublishProfile LoadFromFile(string publishProfileFilePath)

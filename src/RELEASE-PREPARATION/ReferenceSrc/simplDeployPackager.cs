@@ -35,7 +35,7 @@ namespace SimplDeploy.Windows
 			@"C:\Program Files\Microsoft Visual Studio\2022\Enterprise\Msbuild\Current\Bin\MSBuild.exe",
 			@"C:\Program Files\Microsoft Visual Studio\2022\Professional\Msbuild\Current\Bin\MSBuild.exe",
 			@"C:\Program Files\Microsoft Visual Studio\2022\Community\Msbuild\Current\Bin\MSBuild.exe",
-		}.Last(File.Exists);
+		}.LastOrDefault(File.Exists);
 		private const string BuildConfigForPackage = "Release"; // the package projects must always be release
 
 		private const string PdbFileExtension = ".pdb";

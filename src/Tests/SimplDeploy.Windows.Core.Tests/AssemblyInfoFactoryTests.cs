@@ -98,6 +98,7 @@ using System.Runtime.InteropServices;
                 Assert.Equal(profilePath, factory.GetPublishProfilePath("Folder"));
                 Assert.Equal("-c=Release -p:Platform=\"Any CPU\" -p:PublishDir=bin/publish/ -r=win-x64 --self-contained=False -p:PublishSingleFile=True ", profile.GetPublishParams());
                 Assert.Equal(Path.Combine(folder.Path, "bin/publish/"), profile.GetOutputDir(projectFile));
+                Assert.Contains(@"-p:PublishDir=""bin\My Publish\\"" ", new PublishProfile { PublishDir = @"bin\My Publish\" }.GetPublishParams());
             }
         }
 

@@ -27,9 +27,9 @@ namespace SimplDeploy.Windows
 
         public string GetDefaultDestinationFolder(string rootUrl)
         {
-            var projectledDict = GetProjectSimplDeployFolder();
-            if (projectledDict == null) return null;
-            return Path.Combine(projectledDict, (rootUrl ?? "").EscapeNameForFileSystem());
+            var projectSimplDeployFolder = GetProjectSimplDeployFolder();
+            if (projectSimplDeployFolder == null) return null;
+            return Path.Combine(projectSimplDeployFolder, (rootUrl ?? "").EscapeNameForFileSystem());
         }
 
         public string GetBinFolder(string buildConfig)
@@ -58,8 +58,8 @@ namespace SimplDeploy.Windows
                 condition.IndexOf("==", StringComparison.Ordinal) ||
                 condition.IndexOf("==", StringComparison.Ordinal) <=
                 condition.IndexOf("Configuration", StringComparison.Ordinal)) return null;
-            var outputPathEements = propertyGroup.ElementsByLocalName("OutputPath").ToArr();
-            if (outputPathEements.Length == 1) return outputPathEements[0].Value;
+            var outputPathElements = propertyGroup.ElementsByLocalName("OutputPath").ToArr();
+            if (outputPathElements.Length == 1) return outputPathElements[0].Value;
             return null;
         }
 
@@ -93,8 +93,7 @@ namespace SimplDeploy.Windows
             if (string.IsNullOrWhiteSpace(ProjectFilePath)) return null;
             var projectFileFolder = Path.GetDirectoryName(ProjectFilePath);
             if (string.IsNullOrWhiteSpace(projectFileFolder)) return null;
-            var combine = Path.Combine(projectFileFolder, DefaultDestinationFolder);
-            return combine;
+            return Path.Combine(projectFileFolder, DefaultDestinationFolder);
         }
 
         public string ProjectName { get; }
@@ -109,7 +108,7 @@ namespace SimplDeploy.Windows
         public void EnsureDestinationFolderDoesNotConflictWithProject(string destinationFolder)
         {
             if (DestinationFolderConflictsWithProject(destinationFolder, out var errorMessage))
-                throw new SimplDeployException(errorMessage, (Exception)null);
+                throw new SimplDeployException(errorMessage, null);
         }
 
         public bool DestinationFolderConflictsWithProject(string destinationFolder, out string errorMessage)

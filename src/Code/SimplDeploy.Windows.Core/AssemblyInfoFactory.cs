@@ -31,24 +31,24 @@ namespace SimplDeploy.Windows
         public bool IsSdkStyleProject()
         {
             var projectXml = XDocument.Load(ProjectFile.ProjectFilePath);
-            var xElement = projectXml.Root?.GetAttributeByLocalName("Sdk");
-            return xElement != null && xElement.Value.HasValue();
+            var sdkAttribute = projectXml.Root?.GetAttributeByLocalName("Sdk");
+            return sdkAttribute != null && sdkAttribute.Value.HasValue();
         }
 
         public string TryPredictAssemblyEntryPoint()
         {
             if (IsSdkStyleProject())
                 return $"{ProjectFile.ProjectName}.exe";
-            var assemblyNameUpdated = false;
+            var assemblyNameFound = false;
             var projectXml = XDocument.Load(ProjectFile.ProjectFilePath);
             string assemblyName = null;
 
             GetPropertyGroups(projectXml)?.DoUntil(element =>
                 {
-                    assemblyNameUpdated = TryGetAssemblyName(element, out var assemblyNameElement);
-                    if (assemblyNameUpdated)
+                    assemblyNameFound = TryGetAssemblyName(element, out var assemblyNameElement);
+                    if (assemblyNameFound)
                         assemblyName = assemblyNameElement.Value;
-                }, () => assemblyNameUpdated,
+                }, () => assemblyNameFound,
                 false);
 
             return $"{assemblyName}.exe";

@@ -41,19 +41,18 @@ namespace SimplDeploy.Windows
         public static PublishProfile LoadFromFile(string publishProfileFilePath)
         {
             if (!publishProfileFilePath.HasValue()) return null;
-            var publishProfile = XDocument.Load(publishProfileFilePath).Root
+            var propertyGroup = XDocument.Load(publishProfileFilePath).Root
                 ?.ElementsByLocalName("PropertyGroup").First();
-            var profile = new PublishProfile
+            return new PublishProfile
             {
-                Configuration = publishProfile.GetElementByLocalName("Configuration")?.Value,
-                Platform = publishProfile.GetElementByLocalName("Platform")?.Value,
-                PublishDir = publishProfile.GetElementByLocalName("PublishDir")?.Value,
-                RuntimeIdentifier = publishProfile.GetElementByLocalName("RuntimeIdentifier")?.Value,
-                SelfContained = publishProfile.GetElementByLocalName("SelfContained").Var(out var sc) != null && sc.Value.HasValue() ? bool.Parse(sc.Value) : (bool?)null,
-                PublishSingleFile = publishProfile.GetElementByLocalName("PublishSingleFile").Var(out var pSF) != null && pSF.Value.HasValue() ? bool.Parse(pSF.Value) : (bool?)null,
-                PublishReadyToRun = publishProfile.GetElementByLocalName("PublishReadyToRun").Var(out var pR2R) != null && pR2R.Value.HasValue() ? bool.Parse(pR2R.Value) : (bool?)null
+                Configuration = propertyGroup.GetElementByLocalName("Configuration")?.Value,
+                Platform = propertyGroup.GetElementByLocalName("Platform")?.Value,
+                PublishDir = propertyGroup.GetElementByLocalName("PublishDir")?.Value,
+                RuntimeIdentifier = propertyGroup.GetElementByLocalName("RuntimeIdentifier")?.Value,
+                SelfContained = propertyGroup.GetElementByLocalName("SelfContained").Var(out var sc) != null && sc.Value.HasValue() ? bool.Parse(sc.Value) : (bool?)null,
+                PublishSingleFile = propertyGroup.GetElementByLocalName("PublishSingleFile").Var(out var pSF) != null && pSF.Value.HasValue() ? bool.Parse(pSF.Value) : (bool?)null,
+                PublishReadyToRun = propertyGroup.GetElementByLocalName("PublishReadyToRun").Var(out var pR2R) != null && pR2R.Value.HasValue() ? bool.Parse(pR2R.Value) : (bool?)null
             };
-            return profile;
         }
 
         public string GetOutputDir(ProjectFile projectFile)

@@ -267,8 +267,8 @@ namespace SimplDeploy.Windows
 
 			if (!this._signPackageEnabled) { return; }
 
-			var projectFileName = Path.GetFileName(exe);
-			this.OutputLine($"Signing '{projectFileName}' ...");
+			var exeFileName = Path.GetFileName(exe);
+			this.OutputLine($"Signing '{exeFileName}' ...");
 
 			// call according tool
 			if (this._pfxLegacySignEnabled) { PfxLegacySign(); } else if (this._windowsCommandSignEnabled) { WindowsCommandSign(); } else { throw SignException(new Exception("No sign method!")); }
